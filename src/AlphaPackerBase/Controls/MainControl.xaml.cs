@@ -20,7 +20,7 @@ namespace AlphaPackerBase.Controls {
             };
         }
 
-        private bool? ShowOpenFileDialog(out FileDialog fd, string fileFilter, bool open = true) {
+        private bool? ShowFileDialog(out FileDialog fd, string fileFilter, bool open = true) {
 
             fd = open ? new OpenFileDialog() : new SaveFileDialog();
             fd.Filter = fileFilter;
@@ -29,19 +29,19 @@ namespace AlphaPackerBase.Controls {
         }
 
         private void BrowseFfmpeg(object sender, RoutedEventArgs e) {
-            if (ShowOpenFileDialog(out var fd, ffmpegFilter) == true) {
+            if (ShowFileDialog(out var fd, ffmpegFilter) == true) {
                 viewModel.SetFfmpegPath(fd.FileName);
             }
         }
 
         private void BrowseSourceVideo(object sender, RoutedEventArgs e) {
-            if (ShowOpenFileDialog(out var fd, videoFilter) == true) {
+            if (ShowFileDialog(out var fd, videoFilter) == true) {
                 viewModel.SourceVideoPath = fd.FileName;
             }
         }
 
         private void BrowseAlphaVideo(object sender, RoutedEventArgs e) {
-            if (ShowOpenFileDialog(out var fd, videoFilter) == true) {
+            if (ShowFileDialog(out var fd, videoFilter) == true) {
                 viewModel.AlphaVideoPath = fd.FileName;
             }
         }
